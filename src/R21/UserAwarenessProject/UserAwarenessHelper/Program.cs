@@ -57,8 +57,8 @@ namespace UserAwarenessHelper
             foreach (var process in Process.GetProcessesByName(currentProcess.ProcessName))
             {
                 if (process.Id != currentProcess.Id &&
-                    Assembly.GetExecutingAssembly().Location == process.MainModule.FileName &&
-                    currentProcess.SessionId == process.SessionId)
+                    currentProcess.SessionId == process.SessionId &&
+                    Assembly.GetExecutingAssembly().Location == process.MainModule.FileName)
                 {
                     logger.Info("Helper Process Already Exist: " + process.Id.ToString());
                     return true;
