@@ -21,12 +21,7 @@ namespace ContextService
         {
             Initialize();
 
-            StackFrame frame = new StackFrame(1);
-            var method = frame.GetMethod();
-            var type = method.DeclaringType;
-            var name = type.Name;
-
-            logger = LogManager.GetLogger(name);
+            logger = LogManager.GetLogger(new StackFrame(1).GetMethod().DeclaringType.Name);
             CurrentLoggingLevel = ((log4net.Repository.Hierarchy.Logger)logger.Logger).Hierarchy.Root.Level.ToString();
         }
 
@@ -77,10 +72,10 @@ namespace ContextService
                 if (appender is RollingFileAppender)
                 {
                     RollingFileAppender rollingFileAppender = (RollingFileAppender)appender;
-                    var query = "IntelContextService";
+                    var serviceName = "IntelContextService";
                     string path = null;
 
-                    using (ManagementObject wmiService = new ManagementObject("Win32_Service.Name='" + query + "'"))
+                    using (ManagementObject wmiService = new ManagementObject("Win32_Service.Name='" + serviceName + "'"))
                     {
                         wmiService.Get();
                         path = wmiService["PathName"].ToString().Replace("\"", "");
@@ -91,8 +86,8 @@ namespace ContextService
                         break;
                     }
 
-                    string baseDir = System.IO.Path.Combine(ContextService.baseDir, "logs");
-                    rollingFileAppender.File = System.IO.Path.Combine(baseDir, logFile);
+                    string logDirectory = Path.Combine(ContextService.baseDir, "logs");
+                    rollingFileAppender.File = Path.Combine(logDirectory, logFile);
                     rollingFileAppender.ActivateOptions();
 
                     return;
