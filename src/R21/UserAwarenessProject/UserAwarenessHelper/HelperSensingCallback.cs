@@ -63,7 +63,7 @@ namespace UserAwarenessHelper
                 lock (mutex)
                 {
                     logger.Debug("Stop: Acquired");
-                    if (ContextTypeUrn != null && ContextTypeUrn == "urn:x-intel:context:type:device:voip")
+                    if (ContextTypeUrn != null && ContextTypeUrn == ContextType.VOIP.Identifier)
                     {
                         HelperSensing.daemonSensing?.DisableSensing(ContextType.VOIP);
 

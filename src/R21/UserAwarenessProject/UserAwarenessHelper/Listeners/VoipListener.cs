@@ -20,11 +20,11 @@ namespace UserAwarenessHelper.Listeners
             {
                 if (error.Code == ErrorCode.NO_HANDLER_FOUND)
                 {
-                    string urn = global::com.intel.context.item.ContextType.VOIP.Identifier;
+                    string urn = ContextType.VOIP.Identifier;
 
                     logger.Info("VOIP provider could not be enabled");
                     logger.Debug(error.Message);
-                    HelperSensing.ServiceConnectionHandle.OnError((error.Message + "," + urn));
+                    HelperSensing.ServiceConnectionHandle.OnError(error.Message + "," + urn);
 
                     logger.Info("Stopping Skype call/VOIP provider");
                     logger.Debug(urn);
