@@ -7,7 +7,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Management;
-using System.Reflection;
 
 namespace ContextService
 {

@@ -3,8 +3,6 @@ using com.intel.context.item;
 using System;
 using System.Net.Security;
 using System.ServiceModel;
-using System.ServiceModel.Channels;
-using System.ServiceModel.Description;
 using System.Windows.Forms;
 
 namespace UserAwarenessHelper

@@ -2,10 +2,8 @@ using ContextService;
 using System;
 using System.Configuration;
 using System.Diagnostics;
-using System.Management;
 using System.Reflection;
 using System.Security.Permissions;
-using System.ServiceModel;
 using System.Windows.Forms;
 
 namespace UserAwarenessHelper

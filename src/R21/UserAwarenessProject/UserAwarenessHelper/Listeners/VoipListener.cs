@@ -2,10 +2,8 @@ using ContextService;
 using com.intel.context.error;
 using com.intel.context.item;
 using com.intel.context.listeners;
-using com.intel.context;
 using Newtonsoft.Json;
 using System;
-using System.Timers;
 using com.intel.context.providers.voip;
 
 namespace UserAwarenessHelper.Listeners
